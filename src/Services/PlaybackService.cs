@@ -243,7 +243,7 @@ namespace MegaPlayer.Services
             var position = PositionMs;
             var action = PlaybackSkipNavigation.ResolveNext(position, duration);
 
-            if (action.Kind == PlaybackSkipNavigation.SkipKind.SeekWithinTrack)
+            if (action.Kind == PlaybackSkipNavigation.SkipActionKind.Seek)
             {
                 SeekTo(action.SeekPositionMs);
                 return;
@@ -273,7 +273,7 @@ namespace MegaPlayer.Services
             var position = PositionMs;
             var action = PlaybackSkipNavigation.ResolvePrevious(position, duration);
 
-            if (action.Kind == PlaybackSkipNavigation.SkipKind.SeekWithinTrack)
+            if (action.Kind == PlaybackSkipNavigation.SkipActionKind.Seek)
             {
                 SeekTo(action.SeekPositionMs);
                 return;

@@ -86,7 +86,7 @@ public partial class LibraryViewModel : ObservableObject, IDisposable
 
         try
         {
-            var playlist = await _playlistService.CreatePlaylistAsync(name, PlaylistType.Playlist);
+            var playlist = await _playlistService.CreatePlaylistAsync(name, PlaylistType.Playlist, Array.Empty<Track>());
             // The list is not changed here. This view model receives its own message and adds the
             // playlist in its handler, the same way other subscribers do.
             WeakReferenceMessenger.Default.Send(new PlaylistCreatedMessage(playlist));

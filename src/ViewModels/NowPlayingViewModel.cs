@@ -81,6 +81,10 @@ public partial class NowPlayingViewModel : ObservableObject, IDisposable
         _playback.SleepTimerFired += OnSleepTimerFired;
 
         DontInterruptEnabled = playback.DontInterruptEnabled;
+        // Playback can start before this singleton is first asked for, as when the last session
+        // is restored at start, so it begins from what is already playing.
+        OnTrackChanged(this, playback.CurrentTrack);
+        OnStateChanged(this, playback.CurrentState);
 
         // Restore saved speed (snapped to nearest 0.25 step)
         float savedSpeed  = System.Math.Clamp(_prefs.Get<float>("playback_speed", 1.0f), 1.0f, 2.0f);

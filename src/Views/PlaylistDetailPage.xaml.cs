@@ -5,7 +5,7 @@ using MegaPlayer.ViewModels;
 namespace MegaPlayer.Views;
 
 [QueryProperty(nameof(PlaylistId), "id")]
-public partial class PlaylistDetailPage : ContentPage
+public partial class PlaylistDetailPage : ContentPage, IQueryAttributable
 {
     private readonly PlaylistDetailViewModel _vm;
     private string _playlistId;
@@ -32,6 +32,14 @@ public partial class PlaylistDetailPage : ContentPage
         InitializeComponent();
         _vm = vm;
         BindingContext = vm;
+    }
+
+    public void ApplyQueryAttributes(IDictionary<string, object> query)
+    {
+        // Only a string id is used; a missing key or any other value type leaves the page as it
+        // is.
+        if (query.TryGetValue("playlistId", out object? id) && id is string playlistId)
+            PlaylistId = playlistId;
     }
 
     protected override void OnAppearing()

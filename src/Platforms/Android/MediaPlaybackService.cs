@@ -132,7 +132,7 @@ public class MediaPlaybackService : global::Android.App.Service, IPlaybackServic
         _audioFocusManager = new AudioFocusManager(
             this,
             _player,
-            onPhoneCallResumeNeeded: OnPhoneCallResumeNeeded);
+            onPhoneCallEnded: OnPhoneCallResumeNeeded);
 
         // Create notification channel and show idle notification BEFORE MediaSession —
         // startForeground() must be called within 5s of onCreate or Android kills the process

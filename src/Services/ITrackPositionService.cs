@@ -1,0 +1,7 @@
+namespace MegaPlayer.Services;
+
+public interface ITrackPositionService
+{
+    Task SavePositionAsync(string filePath, long positionMs);
+    Task<long> GetPositionAsync(string filePath);
+}
