@@ -8,8 +8,7 @@ namespace MegaPlayer.Converters;
 public class IsSelectedThemeConverter : IMultiValueConverter
 {
     public object Convert(object[] values, Type targetType, object? parameter, CultureInfo culture)
-        => values.Length == 2 && values[0] is string hex
-            && string.Equals(hex, values[1] as string, StringComparison.OrdinalIgnoreCase);
+        => values[0] is string hex && string.Equals(hex, values[1] as string, StringComparison.OrdinalIgnoreCase);
 
     public object[] ConvertBack(object value, Type[] targetTypes, object? parameter, CultureInfo culture)
         => throw new NotSupportedException();

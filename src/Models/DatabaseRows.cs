@@ -19,7 +19,6 @@ public class PlaylistTrackRow
     /// <summary>"playlistId|filePath", so a file appears once per playlist.</summary>
     [PrimaryKey]
     public string Id { get; set; } = string.Empty;
-    [Indexed]
     public string PlaylistId { get; set; } = string.Empty;
     public string FilePath { get; set; } = string.Empty;
     public int OrderIndex { get; set; }

@@ -28,7 +28,7 @@ public sealed class AppHost : IPlatformApplication, IServiceProvider, IDisposabl
             .Invoke(null, new object[] { new JsonPreferences() });
 
         _mauiApp = MauiProgram.CreateMauiApp();
-        Current = this;
+        IPlatformApplication.Current = this;
         var context = new MauiContext(this);
 
         Application = (Application)_mauiApp.Services.GetRequiredService<IApplication>();
@@ -43,12 +43,6 @@ public sealed class AppHost : IPlatformApplication, IServiceProvider, IDisposabl
         Shell = (Shell)Window.Page!;
         // Dialogs go out only from a page the platform has enabled.
         Shell.IsPlatformEnabled = true;
-    }
-
-    public static IPlatformApplication? Current
-    {
-        get => IPlatformApplication.Current;
-        private set => IPlatformApplication.Current = value;
     }
 
     public Application Application { get; }
@@ -80,6 +74,7 @@ public sealed class AppHost : IPlatformApplication, IServiceProvider, IDisposabl
 
     public void Resume() => ((IWindow)Window).Resumed();
 
+    // The subscription type is internal to MAUI, so it is known by its name.
     public object? GetService(Type serviceType) =>
         serviceType.Name == "IAlertManagerSubscription"
             ? DialogAnswers.Create(serviceType, this)
