@@ -44,7 +44,9 @@ public partial class App : Application
         try
         {
             ApplySavedTheme();
+#if ANDROID || IOS || MACCATALYST || WINDOWS
             await RequestPermissionsAsync();
+#endif
 
             _playbackService.BindService();
             // A connection that does not complete within 5 seconds, or that faults, becomes false

@@ -206,6 +206,9 @@ public partial class NowPlayingViewModel : ObservableObject, IDisposable
         _playback.SetMode(mode);
     }
 
+    // The CheckBox sets this two-way on its own, so every change goes on to the player.
+    partial void OnDontInterruptEnabledChanged(bool value) => _playback.DontInterruptEnabled = value;
+
     partial void OnSpeedSliderValueChanged(double value)
     {
         // SpeedSliderValue is set again inside its own change handler, so this flag stops that

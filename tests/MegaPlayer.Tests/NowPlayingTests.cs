@@ -200,6 +200,9 @@ public class NowPlayingTests
         Assert.False(state.DontInterruptEnabled);
         Assert.Equal(PlaybackMode.SmartShuffle, state.Mode);
         Assert.Equal(4000, state.CurrentPositionMs);
+
+        page.GetVisualTreeDescendants().OfType<CheckBox>().Single().IsChecked = true;
+        Assert.True(playback.DontInterruptEnabled);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Reflection;
 using MegaPlayer.Models;
 using MegaPlayer.Services;
 using MegaPlayer.ViewModels;
@@ -45,13 +44,8 @@ public class SessionTests
             Mode = PlaybackMode.SmartShuffle, DontInterruptEnabled = false
         });
         app.Restart();
+        await TestApp.Until(() => app.Page is NowPlayingPage);
         var playback = app.Get<PlaybackService>();
-
-        // As OnStart runs it once storage permission is granted, which the host can't give.
-        playback.BindService();
-        await playback.WaitForConnectionAsync();
-        await (Task)typeof(App).GetMethod("RestorePlaybackStateAsync", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(Application.Current, null)!;
 
         Assert.Equal("Chapter 2", playback.CurrentTrack!.Title);
         Assert.InRange(playback.PositionMs, 1500, 2500);
