@@ -4,9 +4,10 @@ using MauiHost;
 // itself (a restored session opens Now Playing), and on a line or the end of input sends the app
 // to sleep so it saves its state, as a phone or PC does when the app is left.
 using var host = AppHost.Start();
-var page = host.CurrentPage;
-Console.WriteLine($"{page?.GetType().Name}: {page?.Title}");
-host.Shell.Navigated += (_, _) => Console.WriteLine($"{host.CurrentPage?.GetType().Name}: {host.CurrentPage?.Title}");
+ShowPage();
+host.Shell.Navigated += (_, _) => ShowPage();
 Console.In.ReadLine();
 host.Stop();
 return 0;
+
+void ShowPage() => Console.WriteLine($"{host.CurrentPage?.GetType().Name}: {host.CurrentPage?.Title}");
