@@ -14,6 +14,7 @@ public interface IPlaybackService
     long DurationMs { get; }
     float PlaybackSpeed { get; set; }
     bool DontInterruptEnabled { get; set; }
+    PlaybackMode Mode { get; }
 
     Task LoadPlaylistAsync(Playlist playlist, int startIndex = 0, long startPositionMs = 0);
     void Play();

@@ -83,6 +83,7 @@ namespace MegaPlayer.Services
             }
         }
         public bool DontInterruptEnabled { get; set; } = true;
+        public PlaybackMode Mode => _mode;
 
         public PlaybackService(IStateService stateService, ITrackPositionService positionService)
         {
@@ -210,11 +211,12 @@ namespace MegaPlayer.Services
         {
             try
             {
-                // MediaPlayer has no stop, so stopping is a pause plus a rewind to zero.
+                // MediaPlayer has no stop, so stopping is a pause plus a rewind to zero. The state is
+                // saved before the rewind, so the next start resumes where playback stopped.
                 _player.Pause();
+                PersistState();
                 _player.PlaybackSession.Position = TimeSpan.Zero;
                 SetState(PlayerState.Stopped);
-                PersistState();
             }
             catch (Exception)
             {
@@ -351,10 +353,15 @@ namespace MegaPlayer.Services
             try
             {
                 var path = track.FilePath?.Trim() ?? "";
-                // A blank or missing file leaves the current source playing and raises no
-                // TrackChanged.
+                // A blank or missing file also stops the old source, so what plays, what is shown
+                // and what is saved stay on the same track.
                 if (string.IsNullOrEmpty(path) || !File.Exists(path))
+                {
+                    _player.Source = null;
+                    SetState(PlayerState.Stopped);
+                    TrackChanged?.Invoke(this, track);
                     return;
+                }
 
                 // Uri needs an absolute path; a relative one throws and ends in Stopped.
                 var uri = new Uri(path);

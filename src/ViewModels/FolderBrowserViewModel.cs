@@ -17,6 +17,7 @@ public partial class FolderBrowserViewModel : ObservableObject, IQueryAttributab
     [ObservableProperty] private bool   _hasMp3Items;
     [ObservableProperty] private bool   _selectAll;
     private bool _suppressCheckChanged;
+    private int _loadVersion;
 
     public ObservableCollection<FolderEntry>  Entries  { get; } = new();
     public ObservableCollection<Mp3TrackItem> Mp3Items { get; } = new();
@@ -93,6 +94,7 @@ public partial class FolderBrowserViewModel : ObservableObject, IQueryAttributab
 
     private async Task LoadEntriesAsync()
     {
+        var version   = ++_loadVersion;
         IsBusy        = true;
         StatusMessage = string.Empty;
 
@@ -157,6 +159,8 @@ public partial class FolderBrowserViewModel : ObservableObject, IQueryAttributab
                 return (foldersList, tracksList);
             });
 
+            // A folder opened while this one was read has cleared the lists for its own entries.
+            if (version != _loadVersion) return;
             foreach (var f in folders) Entries.Add(f);
 
             _suppressCheckChanged = true;
@@ -186,7 +190,7 @@ public partial class FolderBrowserViewModel : ObservableObject, IQueryAttributab
         }
         finally
         {
-            IsBusy = false;
+            if (version == _loadVersion) IsBusy = false;
         }
     }
 
@@ -276,8 +280,9 @@ public partial class FolderBrowserViewModel : ObservableObject, IQueryAttributab
             else
             {
                 // Tracks are removed one call at a time. If one call fails, the loop stops, and
-                // the set still holds exactly the tracks not yet removed.
-                foreach (var item in Mp3Items.Where(i => _playlistTrackPaths.Contains(i.Track.FilePath)))
+                // the set still holds exactly the tracks not yet removed. They are listed first,
+                // since opening another folder meanwhile clears Mp3Items.
+                foreach (var item in Mp3Items.Where(i => _playlistTrackPaths.Contains(i.Track.FilePath)).ToList())
                 {
                     await _playlistService.RemoveTrackAsync(_playlistId, item.Track.FilePath);
                     _playlistTrackPaths.Remove(item.Track.FilePath);

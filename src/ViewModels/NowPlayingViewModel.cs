@@ -174,6 +174,9 @@ public partial class NowPlayingViewModel : ObservableObject, IDisposable
     {
         DontInterruptEnabled = !DontInterruptEnabled;
         _playback.DontInterruptEnabled = DontInterruptEnabled;
+        // The mode is also set on the playlist's page and by the restore at start, so it is taken
+        // from playback here.
+        CurrentMode = _playback.Mode;
         // The state is loaded, changed and saved back, so saved fields this method does not set
         // are kept.
         var state = await _stateService.LoadStateAsync();

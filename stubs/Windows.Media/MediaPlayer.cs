@@ -107,6 +107,9 @@ namespace Windows.Media.Playback
             set
             {
                 _source = value;
+                // Clearing the source closes the player, which stops the clock.
+                if (value is null)
+                    SetState(MediaPlayerState.Closed);
                 PlaybackSession.NaturalDuration = ReadDuration(value);
                 PlaybackSession.Position = TimeSpan.Zero;
                 _endRaised = false;

@@ -69,6 +69,13 @@ public class DetailTests
         browser.GoUpCommand.Execute(null);
         await TestApp.Until(() => !browser.IsBusy && browser.Mp3Items.Count == 2);
         Assert.True(browser.SelectAll);
+        // Going up again before Music has loaded shows home alone, once both reads are done.
+        browser.GoUpCommand.Execute(null);
+        browser.GoUpCommand.Execute(null);
+        await TestApp.Until(() => !browser.IsBusy);
+        await Task.Delay(200);
+        Assert.Equal(Directory.GetDirectories(app.Home).Length, browser.Entries.Count);
+        Assert.Empty(browser.Mp3Items);
 
         await browser.CancelCommand.ExecuteAsync(null);
         Assert.IsType<PlaylistDetailPage>(app.Page);

@@ -69,7 +69,7 @@ public class NowPlayingTests
     public async Task NextAndPrevious_OnShortTracks_ChangeTrack_OrRestartPastFiveSeconds()
     {
         using var app = new TestApp();
-        var (page, _, playback) = await Play(app, PlaybackMode.Sequential,
+        var (page, vm, playback) = await Play(app, PlaybackMode.Sequential,
             app.Mp3("a.mp3", "A", seconds: 8), app.Mp3("b.mp3", "B", seconds: 8));
         var previous = Button(page, 0);
         var next = Button(page, 2);
@@ -82,6 +82,12 @@ public class NowPlayingTests
         Assert.InRange(playback.PositionMs, 0, 500);
         previous.Command.Execute(null);
         Assert.Equal("A", playback.CurrentTrack!.Title);
+
+        File.Delete(Path.Combine(app.Home, "b.mp3"));
+        next.Command.Execute(null);
+        Assert.Equal("B", vm.CurrentTrack!.Title);
+        Assert.Equal(PlayerState.Stopped, playback.CurrentState);
+        Assert.Equal(0, playback.PositionMs);
     }
 
     [Fact]
@@ -187,9 +193,8 @@ public class NowPlayingTests
     public async Task DontInterrupt_SetsPlaybacksFlag_AndSavesItWithModeAndPosition()
     {
         using var app = new TestApp();
-        var (page, vm, playback) = await Play(app, PlaybackMode.Sequential, app.Mp3("a.mp3", seconds: 10));
+        var (page, vm, playback) = await Play(app, PlaybackMode.SmartShuffle, app.Mp3("a.mp3", seconds: 10));
         playback.Pause();
-        vm.SetModeCommand.Execute(PlaybackMode.SmartShuffle);
         playback.SeekTo(4000);
         var label = page.GetVisualTreeDescendants().OfType<Label>().Single(l => l.Text == "Don't interrupt");
 

@@ -29,6 +29,9 @@ public class SessionTests
         Assert.False(state.DontInterruptEnabled);
         var positions = app.Get<ITrackPositionService>();
         await TestApp.Until(() => positions.GetPositionAsync(second).Result >= 2000);
+
+        playback.Shutdown();
+        Assert.InRange((await app.Get<IStateService>().LoadStateAsync()).CurrentPositionMs, 2000, 3000);
     }
 
     [Fact]

@@ -71,6 +71,7 @@ public class MediaPlaybackService : global::Android.App.Service, IPlaybackServic
         get => _audioFocusManager?.DontInterruptEnabled ?? true;
         set { if (_audioFocusManager != null) _audioFocusManager.DontInterruptEnabled = value; }
     }
+    public PlaybackMode Mode => _mode;
 
     public event EventHandler<PlayerState>? StateChanged;
     public event EventHandler<long>? PositionChanged;
@@ -204,6 +205,8 @@ public class MediaPlaybackService : global::Android.App.Service, IPlaybackServic
 
     public override void OnTaskRemoved(Intent? rootIntent)
     {
+        // The process is killed below before OnDestroy can run, so the state is saved here.
+        SaveStateNow();
         ShutdownCompletely();
         base.OnTaskRemoved(rootIntent);
         // This ends the whole app process once its task is removed, so nothing after this line
@@ -262,8 +265,9 @@ public class MediaPlaybackService : global::Android.App.Service, IPlaybackServic
     {
         if (_player == null) return;
 
-        // A paused track resumes where it stopped, without reloading.
-        if (CurrentState == PlayerState.Paused)
+        // A paused track resumes where it stopped, without reloading. A playlist that ran to its end
+        // also reports Paused once the player stops, so it goes on to the restart below.
+        if (CurrentState == PlayerState.Paused && !_playlistEndedNaturally)
         {
             _audioFocusManager?.RequestFocus();
             _player?.Play();
@@ -441,7 +445,11 @@ public class MediaPlaybackService : global::Android.App.Service, IPlaybackServic
                     !filePath.StartsWith("file://", StringComparison.OrdinalIgnoreCase) &&
                     !new Java.IO.File(filePath).Exists())
                 {
+                    // The old item is stopped too, so what plays and what is shown stay on this
+                    // track.
+                    _player?.Stop();
                     SetState(PlayerState.Stopped);
+                    TrackChanged?.Invoke(this, track);
                     return;
                 }
 
@@ -624,6 +632,9 @@ public class MediaPlaybackService : global::Android.App.Service, IPlaybackServic
     {
         CurrentState = state;
         StateChanged?.Invoke(this, state);
+        // The notification is first built before the player reports playing, so its Play/Pause
+        // button is rebuilt on every state change.
+        ShowNotification();
     }
 
     private void SaveCurrentPosition()
