@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using MauiApplication = Microsoft.Maui.ApplicationModel.MainThread;
 using MegaPlayer.Models;
 using Windows.Media.Core;
 using Windows.Media.Playback;
@@ -102,7 +101,7 @@ namespace MegaPlayer.Services
             {
                 if (CurrentState == PlayerState.Playing)
                 {
-                    MauiApplication.BeginInvokeOnMainThread(() =>
+                    MainThread.BeginInvokeOnMainThread(() =>
                         PositionChanged?.Invoke(this, PositionMs));
                 }
             }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(500));
@@ -112,7 +111,7 @@ namespace MegaPlayer.Services
             {
                 // Stopped is skipped, so a stop is not re-saved every 5 seconds.
                 if (CurrentState is PlayerState.Playing or PlayerState.Paused)
-                    MauiApplication.BeginInvokeOnMainThread(PersistState);
+                    MainThread.BeginInvokeOnMainThread(PersistState);
             }, null, TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(5));
         }
 
@@ -322,7 +321,7 @@ namespace MegaPlayer.Services
             // One-shot: the infinite period means it fires once.
             _sleepTimer = new System.Threading.Timer(_ =>
             {
-                MauiApplication.BeginInvokeOnMainThread(() =>
+                MainThread.BeginInvokeOnMainThread(() =>
                 {
                     // Pause also persists state before listeners are told.
                     Pause();
@@ -386,7 +385,7 @@ namespace MegaPlayer.Services
         {
             // Must be handled on the UI thread — MediaPlayer raises this
             // from a background thread.
-            MauiApplication.BeginInvokeOnMainThread(() =>
+            MainThread.BeginInvokeOnMainThread(() =>
             {
                 if (_queue.Count == 0) return;
                 // Order mode stops after the last track; shuffle keeps going.
@@ -403,7 +402,7 @@ namespace MegaPlayer.Services
 
         private void OnPlayerStateChanged(MediaPlayer sender, object args)
         {
-            MauiApplication.BeginInvokeOnMainThread(() =>
+            MainThread.BeginInvokeOnMainThread(() =>
             {
                 try
                 {
