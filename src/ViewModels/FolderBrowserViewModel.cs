@@ -253,19 +253,19 @@ public partial class FolderBrowserViewModel : ObservableObject, IQueryAttributab
         _ = SetAllCheckedAsync(value);
     }
 
-    private async Task SetAllCheckedAsync(bool checked_)
+    private async Task SetAllCheckedAsync(bool isChecked)
     {
         // The per-item handler is muted while every box flips, so only the single bulk call below
         // reaches the service.
         _suppressCheckChanged = true;
         foreach (var item in Mp3Items)
-            item.IsChecked = checked_;
+            item.IsChecked = isChecked;
         _suppressCheckChanged = false;
 
         if (string.IsNullOrEmpty(_playlistId)) return;
         try
         {
-            if (checked_)
+            if (isChecked)
             {
                 var toAdd = Mp3Items
                     .Where(i => !_playlistTrackPaths.Contains(i.Track.FilePath))

@@ -46,10 +46,9 @@ public partial class LibraryViewModel : ObservableObject, IDisposable
         {
             MainThread.BeginInvokeOnMainThread(() =>
             {
-                // Item1 is matched as the playlist id and Item2 is the new name. The existing
-                // entry is updated in place.
-                var playlist = Playlists.FirstOrDefault(p => p.Id == m.Value.Item1);
-                if (playlist != null) playlist.Name = m.Value.Item2;
+                // The existing entry is updated in place.
+                var playlist = Playlists.FirstOrDefault(p => p.Id == m.Value.Id);
+                if (playlist != null) playlist.Name = m.Value.Name;
             });
         });
     }

@@ -124,7 +124,7 @@ public partial class NowPlayingViewModel : ObservableObject, IDisposable
     {
         // The art is prepared before dispatching to the main thread. An empty array becomes null,
         // the same as no art.
-        var thumb = ScaleArtForUi(track?.AlbumArtBytes);
+        var thumb = ArtOrNull(track?.AlbumArtBytes);
         MainThread.BeginInvokeOnMainThread(() =>
         {
             CurrentTrack = track;
@@ -138,7 +138,7 @@ public partial class NowPlayingViewModel : ObservableObject, IDisposable
         });
     }
 
-    private static byte[]? ScaleArtForUi(byte[]? bytes)
+    private static byte[]? ArtOrNull(byte[]? bytes)
         => bytes is { Length: > 0 } ? bytes : null;
 
     private void OnSleepTimerFired(object? sender, EventArgs e)
