@@ -25,8 +25,7 @@ public class MainActivity : MauiAppCompatActivity
         {
             try
             {
-                var ps = Microsoft.Maui.IPlatformApplication.Current?.Services.GetService<Services.PlaybackService>();
-                ps?.Shutdown();
+                IPlatformApplication.Current?.Services.GetService<Services.PlaybackService>()?.Shutdown();
             }
             catch (Exception) { }
         }

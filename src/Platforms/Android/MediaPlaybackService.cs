@@ -611,13 +611,11 @@ public class MediaPlaybackService : global::Android.App.Service, IPlaybackServic
 
     private void AdvanceShuffle()
     {
-        // Pick a random next track
-        var next = _queue.Count > 1
+        // Pick a random next track. This uses the same pick as Next in SmartShuffle, so it never
+        // lands on the current index when the queue has two or more tracks.
+        _currentIndex = _queue.Count > 1
             ? (Random.Shared.Next(_queue.Count - 1) + _currentIndex + 1) % _queue.Count
             : 0;
-        // This uses the same pick as Next in SmartShuffle, so it never lands on the current index
-        // when the queue has two or more tracks.
-        _currentIndex = next;
         LoadAndPlay(_queue[_currentIndex], 0);
     }
 
@@ -801,13 +799,12 @@ public class MediaPlaybackService : global::Android.App.Service, IPlaybackServic
         {
             switch (playbackState)
             {
-                // These are ExoPlayer's raw state constants: 4 is ended and 1 is idle. Buffering
-                // and ready are ignored here, because playing and paused come from
+                // Buffering and ready are ignored here, because playing and paused come from
                 // OnIsPlayingChanged.
-                case 4 /* IPlayer.StateEnded */:
+                case Player.StateEnded:
                     _service.OnTrackEnded();
                     break;
-                case 1 /* IPlayer.StateIdle */:
+                case Player.StateIdle:
                     _service.SetState(PlayerState.Idle);
                     break;
             }
@@ -822,8 +819,6 @@ public class MediaPlaybackService : global::Android.App.Service, IPlaybackServic
 
         public void OnPlayerError(PlaybackException? error)
         {
-            _ = error?.ErrorCode;
-            _ = error?.Message;
             // Player errors go through the same one-retry path as load exceptions.
             _service.RetryPlaybackAfterError();
         }
