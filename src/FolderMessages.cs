@@ -1,5 +1,3 @@
-using MegaPlayer.Models;
-
 namespace MegaPlayer;
 
 using CommunityToolkit.Mvvm.Messaging.Messages;

@@ -1,6 +1,3 @@
-using CommunityToolkit.Mvvm.Input;
-using MegaPlayer.Models;
-
 namespace MegaPlayer;
 
 // ── Shell messages ──────────────────────────────────────────────

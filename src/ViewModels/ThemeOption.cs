@@ -1,7 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using MegaPlayer.Services;
-
 namespace MegaPlayer.ViewModels;
 
 /// <summary>
